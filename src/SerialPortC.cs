@@ -18,6 +18,8 @@ namespace Braratia.Impulse
         IntPtr hCom;
         IntPtr ovHandle;
         IntPtr ov;
+        const uint GENERIC_READ = 0x80000000, GENERIC_WRITE = 0x40000000, OPEN_EXISTING = 3, FILE_FLAG_OVERLAPPED = 0x40000000,
+            EV_RXCHAR = 1, PURGE_RXCLEAR = 8;
 		public event System.IO.Ports.SerialDataReceivedEventHandler DataReceived;
 
         public SerialPortC(string portName, int baudRate, System.IO.Ports.Parity parity, int dataBits, System.IO.Ports.StopBits stopBits)
@@ -65,23 +67,35 @@ namespace Braratia.Impulse
 			}
 		}
 
+        public void Open()
+        {
+			hCom = NativeMethods.CreateFileW(portName, GENERIC_READ | GENERIC_WRITE, 0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
+			if (hCom == new IntPtr(-1))
+				throw new System.IO.IOException();
+			NativeMethods.SetCommMask(hCom, EV_RXCHAR);
+			NativeOverlapped o = new NativeOverlapped { EventHandle = ovHandle };
+			ov = Marshal.AllocHGlobal(Marshal.SizeOf(o));
+			Marshal.StructureToPtr(o, ov, false);
+			isOpen = true;
+			listenerStart();
+		}
+
         public void Close()
         {
             // Closing a port that is not open throws.
             if (!isOpen)
                 throw new InvalidOperationException();
-			// Freed once and zeroed so a later Close cannot free it twice.
+			// The listener uses ov, freed next.
+			listenerStop();
 			IntPtr o = ov;
 			if (o != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(o);
 				ov = IntPtr.Zero;
 			}
-			thread = null;
 			// stäng com-porten:
 			IntPtr h = hCom;
-			// -1 marks no open handle; resetting to it afterwards makes a repeated Close skip
-			// CloseHandle.
+			// -1 marks no open handle.
 			if (h != new IntPtr(-1))
 			{
 				// CloseHandle returns 0 on failure, which leaves hCom unchanged.
@@ -89,10 +103,13 @@ namespace Braratia.Impulse
 					throw new InvalidOperationException();
 				hCom = new IntPtr(-1);
 			}
+			isOpen = false;
 		}
 
         public void DiscardInBuffer()
-        {}
+        {
+			NativeMethods.PurgeComm(hCom, PURGE_RXCLEAR);
+		}
 
         public int ReadTimeout
         {
@@ -108,10 +125,27 @@ namespace Braratia.Impulse
 
         private void listenerStart()
         {
+			NativeMethods.ResetEvent(threadEnd);
+			thread = new Thread(listen);
+			thread.Start();
         }
+
+		private void listen()
+		{
+			IntPtr[] handles = { ovHandle, threadEnd };
+			while (true)
+			{
+				NativeMethods.WaitCommEvent(hCom, out uint mask, ov);
+				if (NativeMethods.WaitForMultipleObjects(2, handles, 0, InfiniteTimeout) != 0)
+					return;
+				DataReceived?.Invoke(this, null);
+			}
+		}
 
         private void listenerStop()
         {
+			NativeMethods.SetEvent(threadEnd);
+			thread.Join();
             thread = null;
         }
 
@@ -136,6 +170,27 @@ namespace Braratia.Impulse
 
             [DllImport("kernel32.dll", SetLastError = true)]
             public static extern int CloseHandle(IntPtr hObject);
+
+            [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+            public static extern IntPtr CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            public static extern int SetCommMask(IntPtr hFile, uint dwEvtMask);
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            public static extern int WaitCommEvent(IntPtr hFile, out uint lpEvtMask, IntPtr lpOverlapped);
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            public static extern uint WaitForMultipleObjects(uint nCount, IntPtr[] lpHandles, int bWaitAll, int dwMilliseconds);
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            public static extern int SetEvent(IntPtr hEvent);
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            public static extern int ResetEvent(IntPtr hEvent);
+
+            [DllImport("kernel32.dll", SetLastError = true)]
+            public static extern int PurgeComm(IntPtr hFile, uint dwFlags);
         }
     }
 }
