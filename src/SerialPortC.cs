@@ -36,8 +36,11 @@ namespace Braratia.Impulse
 		}
         private void Destruct()
         {
+			if (isOpen)
+				Close();
 			NativeMethods.CloseHandle(ovHandle);
 			NativeMethods.CloseHandle(threadEnd);
+			ovHandle = threadEnd = IntPtr.Zero;
 		}
 
         public bool IsOpen
@@ -171,25 +174,25 @@ namespace Braratia.Impulse
             [DllImport("kernel32.dll", SetLastError = true)]
             public static extern int CloseHandle(IntPtr hObject);
 
-            [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+            [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
             public static extern IntPtr CreateFileW(string lpFileName, uint dwDesiredAccess, uint dwShareMode, IntPtr lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, IntPtr hTemplateFile);
 
-            [DllImport("kernel32.dll", SetLastError = true)]
+            [DllImport("kernel32.dll")]
             public static extern int SetCommMask(IntPtr hFile, uint dwEvtMask);
 
-            [DllImport("kernel32.dll", SetLastError = true)]
+            [DllImport("kernel32.dll")]
             public static extern int WaitCommEvent(IntPtr hFile, out uint lpEvtMask, IntPtr lpOverlapped);
 
-            [DllImport("kernel32.dll", SetLastError = true)]
+            [DllImport("kernel32.dll")]
             public static extern uint WaitForMultipleObjects(uint nCount, IntPtr[] lpHandles, int bWaitAll, int dwMilliseconds);
 
-            [DllImport("kernel32.dll", SetLastError = true)]
+            [DllImport("kernel32.dll")]
             public static extern int SetEvent(IntPtr hEvent);
 
-            [DllImport("kernel32.dll", SetLastError = true)]
+            [DllImport("kernel32.dll")]
             public static extern int ResetEvent(IntPtr hEvent);
 
-            [DllImport("kernel32.dll", SetLastError = true)]
+            [DllImport("kernel32.dll")]
             public static extern int PurgeComm(IntPtr hFile, uint dwFlags);
         }
     }

@@ -8,7 +8,7 @@
 
 intptr_t CreateEventW(void *attributes, int manualReset, int initialState, const uint16_t *name)
 { return eventfd(initialState != 0, EFD_NONBLOCK); }
-int CloseHandle(intptr_t h) { return close(h) == 0; }
+int CloseHandle(intptr_t h) { return h && close(h) == 0; }
 int SetEvent(intptr_t h) { return eventfd_write(h, 1) == 0; }
 int ResetEvent(intptr_t h) { eventfd_t v; eventfd_read(h, &v); return 1; }
 

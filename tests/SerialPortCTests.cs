@@ -31,6 +31,8 @@ public class SerialPortCTests
         Thread.Sleep(500);
         Assert.Equal(1, raised);
         port.Close();
+        port.Open();
+        port.Dispose();
         File.Delete(fifo);
         Assert.False(port.IsOpen);
     }
