@@ -90,19 +90,17 @@ namespace Braratia.Impulse
                 throw new InvalidOperationException();
 			// The listener uses ov, freed next.
 			listenerStop();
-			IntPtr o = ov;
-			if (o != IntPtr.Zero)
+			if (ov != IntPtr.Zero)
 			{
-				Marshal.FreeHGlobal(o);
+				Marshal.FreeHGlobal(ov);
 				ov = IntPtr.Zero;
 			}
 			// stäng com-porten:
-			IntPtr h = hCom;
 			// -1 marks no open handle.
-			if (h != new IntPtr(-1))
+			if (hCom != new IntPtr(-1))
 			{
 				// CloseHandle returns 0 on failure, which leaves hCom unchanged.
-				if (0==NativeMethods.CloseHandle(h))
+				if (0==NativeMethods.CloseHandle(hCom))
 					throw new InvalidOperationException();
 				hCom = new IntPtr(-1);
 			}
